@@ -32,6 +32,7 @@ namespace XmonAgent
 		private bool   m_bGreylistingClusterEnabled = false;
 		private uint   m_nGreylistingClusterPeriod = 5;  // 5 minutes
 		private bool   m_bClusterEnabled = false;
+		private DateTime m_dtLastUpdate;
 		
 		public XmonAgentConfigurationWithGL()
 		{
@@ -114,7 +115,7 @@ namespace XmonAgent
 			get { return m_bClusterEnabled; }
 		}
 		
-		public override bool Update()
+		public new bool Update()
 		{
 			bool bUpdated = false;
 

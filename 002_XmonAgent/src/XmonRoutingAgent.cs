@@ -184,10 +184,10 @@ namespace XmonAgent
                     uiShmemDataSize = XmonShared.SaveEncryptedMIMEStreamToMemoryMappedFile(
                         m_cShmemStream,
                         cMimeReadStream,
-                        ref tempFilePath,
+                        ref cShmemName,
                         ref uiShmemDataOffset,
                         ref uiSharedLengthOffset,
-                        ref cShmemName);
+                        ref tempFilePath);
 
                     m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_MSG_SIZE] = uiShmemDataOffset;
                     m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_STREAM_SIZE_OFFSET] = uiSharedLengthOffset;
