@@ -17,12 +17,15 @@ public class RegisterTests : IDisposable
     static readonly string s_sAgent = Name("m_strXmonAgentName"), s_sAV = Name("m_strXmonAVAgentName"), s_sDkim = Name("m_strXmonDkimAgentName");
     readonly string m_sOrgFile = Path.Combine(Path.GetTempPath(), "org-" + Guid.NewGuid().ToString("N") + ".xml");
     readonly string m_sDll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XmonAgent.dll");
+    readonly object m_oVersionBefore;
 
     static string Name(string sField) => (string)typeof(XmonAgentRegister).GetField(sField, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
     public RegisterTests()
     {
         Environment.SetEnvironmentVariable("EXCHANGE_ORGANIZATION_FILE", m_sOrgFile);
+        using (RegistryKey cKey = Registry.LocalMachine.OpenSubKey(c_sSetupKey))
+            m_oVersionBefore = cKey?.GetValue("MsiProductMajor");
         SetExchangeVersion(15);
     }
 
@@ -30,19 +33,17 @@ public class RegisterTests : IDisposable
     {
         File.Delete(m_sOrgFile);
         Environment.SetEnvironmentVariable("EXCHANGE_ORGANIZATION_FILE", null);
-        SetExchangeVersion(null);
+        SetExchangeVersion(m_oVersionBefore);
     }
 
     // The library reads MsiProductMajor when it is constructed; without the value it takes an older version.
-    static void SetExchangeVersion(int? nMajor)
+    static void SetExchangeVersion(object oMajor)
     {
-        using (RegistryKey cKey = Registry.LocalMachine.CreateSubKey(c_sSetupKey))
-        {
-            if (nMajor.HasValue)
-                cKey.SetValue("MsiProductMajor", nMajor.Value, RegistryValueKind.DWord);
-            else
-                cKey.DeleteValue("MsiProductMajor", false);
-        }
+        if (oMajor != null)
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + c_sSetupKey, "MsiProductMajor", oMajor, RegistryValueKind.DWord);
+        else
+            using (RegistryKey cKey = Registry.LocalMachine.OpenSubKey(c_sSetupKey, true))
+                cKey?.DeleteValue("MsiProductMajor", false);
     }
 
     XElement Org() => XElement.Load(m_sOrgFile);

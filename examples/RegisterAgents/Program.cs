@@ -62,7 +62,7 @@ internal static class Program
             case "restart":
                 return Print("RestartExchangeTransportService", cReg.RestartExchangeTransportService());
             case "list":
-                string sNames = cReg.GetInstalledAgentNames(a.Length > 1 ? a[1] : ", ", out uint nCount);
+                string sNames = cReg.GetInstalledAgentNames(a.Length > 1 ? a[1] : ",", out uint nCount);
                 Console.WriteLine($"GetInstalledAgentNames: {nCount} agent(s): {sNames}");
                 return 0;
             case "quarantine" when a.Length == 1:

@@ -264,8 +264,8 @@ namespace System.Management.Automation.Runspaces
             }
             if (cInput.Count > 0 && !cCmdlet.m_aParams.Contains("InputObject"))
             {
-                // As in PowerShell: a command given all its parameters by name cannot bind the
-                // previous command's output, and is not run for it.
+                // As in PowerShell: a command that takes no pipeline input (here all but Select-Object)
+                // cannot bind the previous command's output, and does not run for it.
                 foreach (PSObject cObject in cInput)
                 {
                     cErrors.Add("The input object cannot be bound to any parameters for the command either because the command does not take pipeline input or the input and its properties do not match any of the parameters that take pipeline input.");

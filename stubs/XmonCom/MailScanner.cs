@@ -34,8 +34,9 @@ namespace XmonCom
         private static readonly object m_cLogSyncObject = new object();
 
         /// <summary>
-        /// Greylisting cluster nodes of this process: every scanner object, with the data the other
-        /// nodes sent it and the time of its creation or last cluster request.
+        /// Greylisting cluster nodes of this process: the scanner objects of SMTP agent factories (they
+        /// ask for the IP range lists every few seconds, or for cluster data), with the data the other
+        /// nodes sent them and the time of their last such request.
         /// </summary>
         private static readonly Dictionary<MailScanner, ClusterNode> m_dictClusterNodes = new Dictionary<MailScanner, ClusterNode>();
 
@@ -43,14 +44,6 @@ namespace XmonCom
         {
             public readonly Queue<byte[]> m_cQueue = new Queue<byte[]>();
             public DateTime m_dtLastCall;
-        }
-
-        public MailScanner()
-        {
-            lock (m_dictClusterNodes)
-            {
-                m_dictClusterNodes[this] = new ClusterNode { m_dtLastCall = DateTime.UtcNow };
-            }
         }
 
         #region IMailScanner2
@@ -204,6 +197,10 @@ namespace XmonCom
             try
             {
                 ScannerSettings cSettings = ScannerSettings.Current;
+                if (nCode == (uint)_MAILSCANNER_IOCTL_CODE.MAILSCANNER_IOCTL_CODE_IP_RANGE_LIST)
+                {
+                    RelayClusterData(null, IntPtr.Zero, 0, out nBytesReturned, out nResult);
+                }
                 switch (nCode)
                 {
                     case (uint)_MAILSCANNER_IOCTL_CODE.MAILSCANNER_IOCTL_CODE_SPF_CHECK:
@@ -354,7 +351,8 @@ namespace XmonCom
             uint[] arrHeader = new uint[1 + 4 * nLists];
             MemoryStream cStream = new MemoryStream();
             BinaryWriter cWriter = new BinaryWriter(cStream);
-            cStream.Position = Marshal.SizeOf(typeof(XmonSmtpAgentFactory.IP_RANGE_LIST));
+            cStream.SetLength(Marshal.SizeOf(typeof(XmonSmtpAgentFactory.IP_RANGE_LIST)));
+            cStream.Position = cStream.Length;
             for (int i = 0; i < nLists; i++)
             {
                 List<byte[][]> lstRanges = new List<byte[][]>();
@@ -428,10 +426,10 @@ namespace XmonCom
 
         /// <summary>
         /// SET (arrData given) queues the data once for each other node; GET hands this node the
-        /// oldest data queued for it. Nodes silent for ten minutes (their factory has closed, or it
-        /// does no greylisting) are dropped; one that comes back rejoins. The registry value is
-        /// machine-wide while the nodes share one process, so it tells the node that just called,
-        /// and reads it next, whether data waits for it; it is 0 whenever no node has data waiting.
+        /// oldest data queued for it; a call without output buffer only marks the node alive. Nodes
+        /// silent for 30 seconds (their factory has closed) are dropped. The machine-wide registry
+        /// value is 1 while some node has data waiting; a GET that finds nothing for its own node
+        /// while another one's data waits pauses a second, so that node's poll loop does not spin.
         /// </summary>
         private void RelayClusterData(byte[] arrData, IntPtr pOutBuffer, uint nOutBufferSize, out uint nBytesReturned, out uint nResult)
         {
@@ -447,7 +445,7 @@ namespace XmonCom
                 cOwn.m_dtLastCall = DateTime.UtcNow;
                 foreach (MailScanner cNode in m_dictClusterNodes.Keys.ToList())
                 {
-                    if (DateTime.UtcNow - m_dictClusterNodes[cNode].m_dtLastCall > TimeSpan.FromMinutes(10))
+                    if (DateTime.UtcNow - m_dictClusterNodes[cNode].m_dtLastCall > TimeSpan.FromSeconds(30))
                     {
                         m_dictClusterNodes.Remove(cNode);
                     }
@@ -456,7 +454,11 @@ namespace XmonCom
                         m_dictClusterNodes[cNode].m_cQueue.Enqueue(arrData);
                     }
                 }
-                if (arrData == null && cOwn.m_cQueue.Count > 0)
+                if (pOutBuffer != IntPtr.Zero && cOwn.m_cQueue.Count == 0 && m_dictClusterNodes.Values.Any(c => c.m_cQueue.Count > 0))
+                {
+                    Monitor.Wait(m_dictClusterNodes, 1000);
+                }
+                if (pOutBuffer != IntPtr.Zero && cOwn.m_cQueue.Count > 0)
                 {
                     WriteAnswer(cOwn.m_cQueue.Peek(), pOutBuffer, nOutBufferSize, out nBytesReturned, out nResult);
                     if (nResult == 0 && nBytesReturned == cOwn.m_cQueue.Peek().Length)
@@ -464,9 +466,10 @@ namespace XmonCom
                         cOwn.m_cQueue.Dequeue();
                     }
                 }
+                Monitor.PulseAll(m_dictClusterNodes);
                 try
                 {
-                    Registry.SetValue(GREYLISTING_REGISTRY_KEY, "GreylistingClusterDataAvailable", cOwn.m_cQueue.Count > 0 ? 1 : 0, RegistryValueKind.DWord);
+                    Registry.SetValue(GREYLISTING_REGISTRY_KEY, "GreylistingClusterDataAvailable", m_dictClusterNodes.Values.Any(c => c.m_cQueue.Count > 0) ? 1 : 0, RegistryValueKind.DWord);
                 }
                 catch (Exception ex)
                 {
