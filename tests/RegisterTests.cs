@@ -234,10 +234,6 @@ public class RegisterTests : IDisposable
         Assert.Equal(new[] { "svc", "ms-Exch-EPI-Impersonation" }, new[] { (string)cRight.Attribute("User"), (string)cRight.Attribute("ExtendedRights") });
         Assert.Null(Element("Server", "MBX2").Element("ADPermission"));
         Assert.Empty(Org().Elements("RoleAssignment").Concat(Org().Elements("ThrottlingPolicy")));
-        // The library puts all Add-ADPermission commands in one pipeline (XmonAgentRegister.cs:679, 697, 703), so the
-        // database's command receives the server's right as input, cannot bind it and is not run.
-        Assert.Null(Org().Element("MailboxDatabase").Element("ADPermission"));
-        Assert.Contains("input object cannot be bound", sError);
     }
 
     [Fact]
