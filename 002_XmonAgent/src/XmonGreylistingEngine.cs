@@ -523,7 +523,7 @@ namespace XmonAgent
             {
                 return arrBytes[0] == 10 || (arrBytes[0] == 172 && arrBytes[1] >= 16 && arrBytes[1] < 32) || (arrBytes[0] == 192 && arrBytes[1] == 168);
             }
-            return (arrBytes[0] & 0xFE) == 0xFC;
+            return (arrBytes[0] & 0xFC) == 0xFC;
         }
 
         /// <summary>

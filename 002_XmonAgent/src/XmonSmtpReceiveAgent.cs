@@ -697,7 +697,7 @@ namespace XmonAgent
 				byte[] bytes = cIp.GetAddressBytes();
 
 				// fc00::/7
-				if ((bytes[0] & 0xFE) == 0xFC)
+				if ((bytes[0] & 0xFC) == 0xFC)
 				{
 					return true;
 				}
