@@ -47,7 +47,7 @@ namespace System.Management.Automation.Runspaces
             internal readonly string[] m_aParams;
             internal readonly Func<Call, IEnumerable<PSObject>> m_fnRun;
 
-            /// <summary>sParams: the parameter names, the first one positional; a command takes pipeline input only through InputObject.</summary>
+            /// <summary>sParams: the parameter names, the first one positional; a command takes pipeline input only through InputObject or Instance.</summary>
             internal Cmdlet(bool bExchange, string sParams, Func<Call, IEnumerable<PSObject>> fnRun)
             {
                 m_bExchange = bExchange;
@@ -120,12 +120,13 @@ namespace System.Management.Automation.Runspaces
             }),
             ["Get-ExchangeServer"] = new Cmdlet(true, "", c => c.m_cOrg.Elements("Server").Select(e => Obj(e, "DistinguishedName", Dn(e), "IsClientAccessServer", ((string)e.Attribute("ServerRole") ?? "").Contains("ClientAccess")))),
             ["Get-MailboxDatabase"] = new Cmdlet(true, "", c => c.m_cOrg.Elements("MailboxDatabase").Select(e => Obj(e, "DistinguishedName", Dn(e)))),
-            ["Add-ADPermission"] = new Cmdlet(true, "Identity User ExtendedRights", c =>
+            // -Instance binds the permissions an earlier Add-ADPermission writes: the command runs once for each of them, with its own parameters.
+            ["Add-ADPermission"] = new Cmdlet(true, "Identity User ExtendedRights Instance", c => Enumerable.Range(0, Math.Max(1, c.m_cInput.Count)).Select(i =>
             {
                 XElement cTarget = Find(c.m_cOrg, c.Text("Identity"), "Server", "MailboxDatabase");
                 XElement cUser = Find(c.m_cOrg, c.Text("User"), "Mailbox");
-                return new[] { Obj(Grant(cTarget, "ADPermission", NameOf(cUser), "ExtendedRights", c.Text("ExtendedRights")), "Identity", Dn(cTarget)) };
-            }),
+                return Obj(Grant(cTarget, "ADPermission", NameOf(cUser), "ExtendedRights", c.Text("ExtendedRights")), "Identity", Dn(cTarget));
+            })),
             ["Get-Mailbox"] = new Cmdlet(true, "ResultSize Filter", GetMailbox),
             ["Add-MailboxPermission"] = new Cmdlet(true, "Identity User AccessRights", c =>
             {
@@ -262,9 +263,9 @@ namespace System.Management.Automation.Runspaces
                 }
                 cBound[cCmdlet.m_aParams[0]] = oValue;
             }
-            if (cInput.Count > 0 && !cCmdlet.m_aParams.Contains("InputObject"))
+            if (cInput.Count > 0 && !cCmdlet.m_aParams.Contains("InputObject") && !cCmdlet.m_aParams.Contains("Instance"))
             {
-                // As in PowerShell: a command that takes no pipeline input (here all but Select-Object)
+                // As in PowerShell: a command that takes no pipeline input (here all but Select-Object and Add-ADPermission)
                 // cannot bind the previous command's output, and does not run for it.
                 foreach (PSObject cObject in cInput)
                 {
