@@ -1016,11 +1016,17 @@ namespace XmonRegister
             Runspace shellRunspace = null;
             InitRunspace(ref shellRunspace);
 
-            // If the first uninstall throws, the second agent is not attempted, yet the restart
-            // below still runs.
+            // Each agent that is already uninstalled is skipped; the restart below still runs.
             try
             {
                 DoUninstallAgent(shellRunspace, strAgentName1);
+            }
+            catch (System.Exception)
+            {
+                //already uninstalled
+            }
+            try
+            {
                 DoUninstallAgent(shellRunspace, strAgentName2);
             }
             catch (System.Exception)
@@ -1079,6 +1085,8 @@ namespace XmonRegister
                     }
                 }
             }            
+
+            shellRunspace.Close();
         }
 
         private static void IsAgentEnabled(String strAgentName, ref bool bIsEnabled)
@@ -1099,6 +1107,8 @@ namespace XmonRegister
                     break;
                 }
             }            
+
+            shellRunspace.Close();
         }
 
         private static void DoGetAgentPriority(Runspace shellRunspace, String strAgentName, ref uint nPriority)
@@ -1131,17 +1141,30 @@ namespace XmonRegister
             Runspace shellRunspace = null;
             InitRunspace(ref shellRunspace);
 
-            // Lookups stop at the first agent that throws; priorities already read keep their
-            // values and the rest keep whatever the caller passed in.
+            // An agent that is not installed keeps whatever the caller passed in.
             try
             {
                 DoGetAgentPriority(shellRunspace, strAgentName1, ref nPriority1);
+            }
+            catch (System.Exception)
+            {
+                // not installed
+            }
+            try
+            {
                 DoGetAgentPriority(shellRunspace, strAgentName2, ref nPriority2);
+            }
+            catch (System.Exception)
+            {
+                // not installed
+            }
+            try
+            {
                 DoGetAgentPriority(shellRunspace, strAgentName3, ref nPriority3);
             }
             catch (System.Exception)
             {
-                // one or more not installed
+                // not installed
             }
 
             shellRunspace.Close();
