@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -24,6 +25,19 @@ namespace Security.Tests
 
         private static T Field<T>(object cObject, string sName) =>
             (T)cObject.GetType().GetField(sName, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cObject);
+
+        /// <summary>Hands each scan on to the scanner and keeps the quarantine release value (slot 12) it carried.</summary>
+        private sealed class ReleaseRecorder : IMailScanner2
+        {
+            public IMailScanner2 m_cScanner;
+            public readonly List<string> m_lstReleases = new List<string>();
+
+            public void Scan(string[] arrScanParams, uint[] arrScanNParams, IMailScannerReply2 cReply, int nScanParamsCount, int nScanNParamsCount)
+            {
+                m_lstReleases.Add(arrScanParams[12]);
+                m_cScanner.Scan(arrScanParams, arrScanNParams, cReply, nScanParamsCount, nScanNParamsCount);
+            }
+        }
 
         /// <summary>MAIL FROM, RCPT TO, end of headers and end of data, stopping at the first refusal.</summary>
         private static AgentResult Smtp(SmtpReceiveAgent cAgent, SmtpSession cSession, HostMailItem cItem, string sFrom, string sTo)
@@ -138,7 +152,7 @@ namespace Security.Tests
         [Fact]
         public void ScanAtEndOfDataActsAsTheScannerSays()
         {
-            using (var cHost = new AgentTestHost("201.ASGreylisting=0\n102.AsNdrSet=1"))
+            using (var cHost = new AgentTestHost("201.ASGreylisting=0\n102.AsNdrSet=1\n204.ReleaseSkipRulesSeed=\"seed\""))
             {
                 var cFactory = new XmonSmtpAgentFactory();
                 SmtpReceiveAgent cAgent = cFactory.CreateAgent(new HostSmtpServer());
@@ -171,6 +185,13 @@ namespace Security.Tests
                 string sNdr = "MIME-Version: 1.0\r\nContent-Type: multipart/report; report-type=delivery-status; boundary=\"b\"\r\n";
                 string sNdrBody = "--b\r\nContent-Type: text/plain\r\n\r\nFailed\r\n--b\r\nContent-Type: message/rfc822\r\n\r\nMessage-ID: <x@example.com>\r\nX-SOLVEREN-NDR: 0000\r\n\r\nHi\r\n--b--";
                 Assert.Equal("250", Smtp(cAgent, cSession, "", "b@example.com", sNdrBody, sNdr).Response.StatusCode);
+
+                // a later message of the session carries no earlier message's quarantine release
+                var cRecorder = new ReleaseRecorder { m_cScanner = Field<IMailScanner2>(cFactory, "m_cMailScanner") };
+                typeof(XmonSmtpAgentFactory).GetField("m_cMailScanner", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cFactory, cRecorder);
+                Smtp(cAgent, cSession, "a@example.org", "b@example.com", sHeaders: "X-SOLVEREN-Quarantine-Release: r1\r\n");
+                Smtp(cAgent, cSession, "a@example.org", "b@example.com");
+                Assert.Equal(new[] { "r1", "" }, cRecorder.m_lstReleases);
                 cFactory.Close();
             }
         }

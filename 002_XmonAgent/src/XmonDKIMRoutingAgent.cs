@@ -96,7 +96,7 @@ namespace XmonAgent
 
             if (string.IsNullOrEmpty(sMailSource))
             {
-                cMailScannerServices.LogText("XmonDkimAgent: From domain address was not found");
+                cMailScannerServices?.LogText("XmonDkimAgent: From domain address was not found");
                 return;
             }
 
@@ -115,7 +115,7 @@ namespace XmonAgent
 
             if (!bSignIt)
             {
-                cMailScannerServices.LogText(string.Format("XmonDkimAgent: Not possible to sign domain: " + sMailSource));
+                cMailScannerServices?.LogText(string.Format("XmonDkimAgent: Not possible to sign domain: " + sMailSource));
                 return;
             }
 
@@ -191,6 +191,8 @@ namespace XmonAgent
                 XmonShared.LogError("XmonDkimAgent: Error signing mail. " + e.ToString());
                 m_cAsyncContext.Complete();
                 m_cAsyncContext = null;
+                m_cShmemStream.Dispose();
+                m_cShmemStream = null;
                 return;
             }
 

@@ -92,6 +92,7 @@ namespace XmonAgent
                 if (!bScanSecureZone || args.MailItem.InboundDeliveryMethod == Microsoft.Exchange.Data.Transport.DeliveryMethod.File)
                     return;
 
+                m_arrScanParams[12] = "";
                 if (args.MailItem.InboundDeliveryMethod == Microsoft.Exchange.Data.Transport.DeliveryMethod.Smtp)
                 {
                     string sQuarantineRelease = XmonShared.GetHeaderValue(args.MailItem.Message.MimeDocument, "X-SOLVEREN-Quarantine-Release", false);
@@ -240,6 +241,8 @@ namespace XmonAgent
             catch (System.Exception e)
             {
                 XmonShared.LogError("XmonAgent: Error initializing scanner data. " + e.ToString());
+                m_cShmemStream?.Dispose();
+                m_cShmemStream = null;
                 return;
             }
 
@@ -258,6 +261,8 @@ namespace XmonAgent
                 XmonShared.LogError("XmonAgent: Error scanning object. " + e.ToString());
                 m_cAsyncContext.Complete();
                 m_cAsyncContext = null;
+                m_cShmemStream.Dispose();
+                m_cShmemStream = null;
             }
         }
 
@@ -374,7 +379,10 @@ namespace XmonAgent
                     }
                     else if (bQuarantinePrepared)
                     {
-                        XmonShared.CopyStream(m_cMailItem.GetMimeReadStream(), cStream);
+                        using (System.IO.Stream cMimeReadStream = m_cMailItem.GetMimeReadStream())
+                        {
+                            XmonShared.CopyStream(cMimeReadStream, cStream);
+                        }
                     }
 
                     if (bQuarantineMessage)

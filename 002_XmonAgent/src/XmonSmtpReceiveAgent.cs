@@ -477,8 +477,7 @@ namespace XmonAgent
 							StreamWriter sw = new StreamWriter(memoryStream, System.Text.Encoding.ASCII);
 							foreach (string headerString in mailHeaders)
 							{
-								headerString.Replace("\r\n", string.Empty);
-								sw.WriteLine(headerString + "\0");
+								sw.WriteLine(headerString.Replace("\r\n", string.Empty) + "\0");
 							}
 							sw.Flush();
 						}
@@ -1914,6 +1913,7 @@ namespace XmonAgent
 					}
 				}
 
+				this.m_arrScanParams[12] = "";
 				if (this.m_cConfiguration != null && this.m_cConfiguration.QuarantineSkipRulesMultiServer)
 				{
 					string sMultiServerHeaderValue = XmonShared.GetHeaderValue(args.MailItem.Message.MimeDocument, "X-SOLVEREN-Quarantine-Release", false);
@@ -2002,6 +2002,8 @@ namespace XmonAgent
 			catch (System.Exception ex)
 			{
 				XmonShared.LogError("XmonSmtpAgent: Error initializing scanner data. " + ex.ToString());
+				this.m_cShmemStream?.Dispose();
+				this.m_cShmemStream = null;
 				return;
 			}
 
@@ -2027,6 +2029,8 @@ namespace XmonAgent
 				// the event.
 				this.m_cAsyncContext.Complete();
 				this.m_cAsyncContext = null;
+				this.m_cShmemStream.Dispose();
+				this.m_cShmemStream = null;
 			}
 		}
 
@@ -2197,7 +2201,10 @@ namespace XmonAgent
 							{
 								// Unchanged content still has to fill the quarantine body, so the
 								// original MIME is copied.
-								XmonShared.CopyStream(this.m_cMailItem.GetMimeReadStream(), cMimeDocumentStream);
+								using (Stream cStreamSource = this.m_cMailItem.GetMimeReadStream())
+								{
+									XmonShared.CopyStream(cStreamSource, cMimeDocumentStream);
+								}
 							}
 
 							if (bQuarantine)// is a quarantine action requested?
