@@ -140,9 +140,9 @@ namespace XmonRegister
             return true;
         }        
 
-        public bool InstallXmonAgent(string a, bool b, bool c, int d, int e, bool f)
+        public bool InstallXmonAgent(string strAssemblyPath, bool bSMTPAgent, bool bRoutingAgent, int nAgentPriority1, int nAgentPriority2, bool bRestartService)
         {
-            return _InstallXmonAgent(a, b, c, d, e, f);
+            return _InstallXmonAgent(strAssemblyPath, bSMTPAgent, bRoutingAgent, nAgentPriority1, nAgentPriority2, bRestartService);
         }
 
         private bool _UninstallXmonAgent(bool bRestartService)
@@ -162,9 +162,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool UninstallXmonAgent(bool a)
+        public bool UninstallXmonAgent(bool bRestartService)
         {
-            return _UninstallXmonAgent(a);
+            return _UninstallXmonAgent(bRestartService);
         }
 
         private bool _EnableXmonAgent(bool bEnable, bool bRestartService)
@@ -182,9 +182,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool EnableXmonAgent(bool a, bool b)
+        public bool EnableXmonAgent(bool bEnable, bool bRestartService)
         {
-            return _EnableXmonAgent(a, b);
+            return _EnableXmonAgent(bEnable, bRestartService);
         }
 
         private bool _IsXmonAgentInstalled(ref bool bIsInstalled)
@@ -202,9 +202,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool IsXmonAgentInstalled(ref bool a)
+        public bool IsXmonAgentInstalled(ref bool bIsInstalled)
         {
-            return _IsXmonAgentInstalled(ref a);
+            return _IsXmonAgentInstalled(ref bIsInstalled);
         }
 
         private bool _IsXmonAgentEnabled(ref bool bIsEnabled)
@@ -222,9 +222,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool IsXmonAgentEnabled(ref bool a)
+        public bool IsXmonAgentEnabled(ref bool bIsEnabled)
         {
-            return _IsXmonAgentEnabled(ref a);
+            return _IsXmonAgentEnabled(ref bIsEnabled);
         }
 
         private bool _RestartExchangeTransportService()
@@ -254,9 +254,9 @@ namespace XmonRegister
             return _RestartExchangeTransportService();
         }
 
-        public bool InstallDkimAgent(String a, int b, bool c)
+        public bool InstallDkimAgent(String strAssemblyPath, int nAgentPriority, bool bRestartService)
         {
-            return _InstallDkimAgent(a, b, c);
+            return _InstallDkimAgent(strAssemblyPath, nAgentPriority, bRestartService);
         }
 
         private bool _InstallDkimAgent(String strAssemblyPath, int nAgentPriority, bool bRestartService)
@@ -274,9 +274,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool UninstallDkimAgent(bool a)
+        public bool UninstallDkimAgent(bool bRestartService)
         {
-            return _UninstallDkimAgent(a);
+            return _UninstallDkimAgent(bRestartService);
         }
 
         private bool _UninstallDkimAgent(bool bRestartService)
@@ -294,9 +294,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool EnableDkimAgent(bool a, bool b)
+        public bool EnableDkimAgent(bool bEnable, bool bRestartService)
         {
-            return _EnableDkimAgent(a, b);
+            return _EnableDkimAgent(bEnable, bRestartService);
         }
 
         private bool _EnableDkimAgent(bool bEnable, bool bRestartService)
@@ -314,9 +314,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool IsDkimAgentInstalled(ref bool a)
+        public bool IsDkimAgentInstalled(ref bool bIsInstalled)
         {
-            return _IsDkimAgentInstalled(ref a);
+            return _IsDkimAgentInstalled(ref bIsInstalled);
         }
 
         private bool _IsDkimAgentInstalled(ref bool bIsInstalled)
@@ -334,9 +334,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool IsDkimAgentEnabled([MarshalAs(UnmanagedType.Bool)] ref bool a)
+        public bool IsDkimAgentEnabled([MarshalAs(UnmanagedType.Bool)] ref bool bIsEnabled)
         {
-            return _IsDkimAgentEnabled(ref a);
+            return _IsDkimAgentEnabled(ref bIsEnabled);
         }
 
         private bool _IsDkimAgentEnabled(ref bool bIsEnabled)
@@ -414,9 +414,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool SetQuarantineMailbox(string a)
+        public bool SetQuarantineMailbox(string strQuarantineMailbox)
         {
-            return _SetQuarantineMailbox(a);
+            return _SetQuarantineMailbox(strQuarantineMailbox);
         }
 
         private bool _GetXmonAgentPriority(ref uint nPriority1, ref uint nPriority2, ref uint nPriority3)
@@ -434,9 +434,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool GetXmonAgentPriority(ref uint a, ref uint b, ref uint c)
+        public bool GetXmonAgentPriority(ref uint nPriority1, ref uint nPriority2, ref uint nPriority3)
         {
-            return _GetXmonAgentPriority(ref a, ref b, ref c);
+            return _GetXmonAgentPriority(ref nPriority1, ref nPriority2, ref nPriority3);
         }
 
         private bool _SetXmonAgentPriority(uint nPriority1, uint nPriority2, bool bRestartService)
@@ -454,9 +454,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool SetXmonAgentPriority(uint a, uint b, bool c)
+        public bool SetXmonAgentPriority(uint nPriority1, uint nPriority2, bool bRestartService)
         {
-            return _SetXmonAgentPriority(a, b, c);
+            return _SetXmonAgentPriority(nPriority1, nPriority2, bRestartService);
         }
 
         private bool _SetDkimAgentPriority(uint nPriority1, bool bRestartService)
@@ -474,9 +474,9 @@ namespace XmonRegister
             return true;
         }
 
-        public bool SetDkimAgentPriority(uint a, bool b)
+        public bool SetDkimAgentPriority(uint nPriority, bool bRestartService)
         {
-            return _SetDkimAgentPriority(a, b);
+            return _SetDkimAgentPriority(nPriority, bRestartService);
         }
 
         private String _GetInstalledAgentNames(String strDelimiter, out uint nCount)
@@ -537,9 +537,9 @@ namespace XmonRegister
             return strNames;
         }
 
-        public string GetInstalledAgentNames(String a, out uint b)
+        public string GetInstalledAgentNames(String strDelimiter, out uint nCount)
         {
-            return _GetInstalledAgentNames(a, out b);
+            return _GetInstalledAgentNames(strDelimiter, out nCount);
         }
 
         public bool CreateThrottlingPolicy(Runspace shellRunspace, String strUserName, ref String strError)
@@ -576,7 +576,7 @@ namespace XmonRegister
                     }
 
                     pipeline.Commands.Add(commandNewPolicy);
-                    Collection<PSObject> pipelineObjects = pipeline.Invoke();
+                    pipeline.Invoke();
 
                     // Check for errors in the pipeline.
                     Collection<object> errors = pipeline.Error.ReadToEnd();
@@ -598,7 +598,7 @@ namespace XmonRegister
                     cmdPolicyAssociation.Parameters.Add(new CommandParameter("ThrottlingPolicy", strPolicyName));
 
                     pipeline.Commands.Add(cmdPolicyAssociation);
-                    Collection<PSObject> pipelineObjects = pipeline.Invoke();
+                    pipeline.Invoke();
 
                     // Check for errors in the pipeline.
                     Collection<object> errors = pipeline.Error.ReadToEnd();
@@ -662,13 +662,13 @@ namespace XmonRegister
 
                         Pipeline pipeline1 = shellRunspace.CreatePipeline();
                         pipeline1.Commands.Add(new Command("Get-ExchangeServer"));
-                        pipeline1.Commands.Add((Command)cmdSelectDN);
+                        pipeline1.Commands.Add(cmdSelectDN);
                         foreach (PSObject psObject in pipeline1.Invoke())
                         {
-                            String strDN = ((PSPropertyInfo)psObject.Properties["DistinguishedName"]).Value.ToString();
+                            String strDN = psObject.Properties["DistinguishedName"].Value.ToString();
                             // The property is compared as text, so it must render exactly as
                             // "True".
-                            if (((PSPropertyInfo)psObject.Properties["IsClientAccessServer"]).Value.ToString() == "True")
+                            if (psObject.Properties["IsClientAccessServer"].Value.ToString() == "True")
                             {
                                 Command cmdAdd = new Command("Add-ADPermission");
                                 cmdAdd.Parameters.Add(new CommandParameter("Identity", strDN));
@@ -685,10 +685,10 @@ namespace XmonRegister
 
                         Pipeline pipeline2 = shellRunspace.CreatePipeline();
                         pipeline2.Commands.Add(new Command("Get-MailboxDatabase"));
-                        pipeline2.Commands.Add((Command)cmdSelectDN1);
+                        pipeline2.Commands.Add(cmdSelectDN1);
                         foreach (PSObject psObject in pipeline2.Invoke())
                         {
-                            String strDN = ((PSPropertyInfo)psObject.Properties["DistinguishedName"]).Value.ToString();
+                            String strDN = psObject.Properties["DistinguishedName"].Value.ToString();
                             Command cmdAdd = new Command("Add-ADPermission");
                             cmdAdd.Parameters.Add(new CommandParameter("Identity", strDN));
                             cmdAdd.Parameters.Add(new CommandParameter("User", strUserName)); 
@@ -767,7 +767,7 @@ namespace XmonRegister
 
                 foreach (PSObject psObject in pipeline1.Invoke())
                 {
-                    String strDN = ((PSPropertyInfo)psObject.Properties["DistinguishedName"]).Value.ToString();
+                    String strDN = psObject.Properties["DistinguishedName"].Value.ToString();
 
                     // Each mailbox gets its own pipeline so that an error on one mailbox is
                     // recorded and the loop moves on to the next.
