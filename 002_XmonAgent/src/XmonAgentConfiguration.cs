@@ -14,11 +14,11 @@ namespace XmonAgent
         public uint AgentScanSecureZone { get; set; } = 1;
         public bool AgentASEnabled { get; set; } = true;
 
-        public uint SmtpRejectResponseStatusCode { get; set; } = 554;
+        public uint SmtpRejectResponseStatusCode { get; set; } = Constants.DEFAULT_REJECT_RESPONSE_CODE1;
         public string SmtpRejectResponseEnhancedStatusCode { get; set; } = "";
         public string SmtpRejectResponse { get; set; } = "";
 
-        public uint SmtpTemporaryRejectResponseStatusCode { get; set; } = 471;
+        public uint SmtpTemporaryRejectResponseStatusCode { get; set; } = Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE1;
         public string SmtpTemporaryRejectResponseEnhancedStatusCode { get; set; } = "";
         public string SmtpTemporaryRejectResponse { get; set; } = "";
 
@@ -33,24 +33,24 @@ namespace XmonAgent
         public string QuarantineMailbox { get; set; } = "";
         public string QuarantineSystem { get; set; } = "";
 
-        public uint SmtpSpfRejectResponseStatusCode { get; set; } = 550;
+        public uint SmtpSpfRejectResponseStatusCode { get; set; } = Constants.DEFAULT_SPF_REJECT_RESPONSE_CODE1;
         public string SmtpSpfRejectResponseEnhancedStatusCode { get; set; } = "";
         public string SmtpSpfRejectResponse { get; set; } = "";
 
         public bool AsNdrDrop { get; set; } = true;
-        public uint InitialWaitRetryPeriod_m { get; set; } = 10;
-        public uint CheckedConnectionsExpirePeriod_m { get; set; } = 51840;
-        public uint NonCheckedConnectionsExpirePeriod_m { get; set; } = 360;
+        public uint InitialWaitRetryPeriod_m { get; set; } = Constants.DEFAULT_INITIAL_WAITRETRY_TIMEOUT;
+        public uint CheckedConnectionsExpirePeriod_m { get; set; } = Constants.DEFAULT_CHECKED_CONNECTIONS_TIMEOUT;
+        public uint NonCheckedConnectionsExpirePeriod_m { get; set; } = Constants.DEFAULT_NONCHECKED_CONNECTIONS_TIMEOUT;
         public uint DataHashMapSize { get; set; } = 10000;
         public uint DataHashMapItemListSize { get; set; } = 100;
 
-        public uint SmtpStatusCode { get; set; } = 451;
+        public uint SmtpStatusCode { get; set; } = Constants.DEFAULT_GL_REJECT_RESPONSE_CODE1;
         public string SmtpEnhancedStatusCode { get; set; } = "";
         public string SmtpStatusDescription { get; set; } = "";
-        public bool UseSenderDomainOnly { get; set; } = true;
+        public bool UseSenderDomainOnly { get; set; } = Constants.DEFAULT_USE_SENDER_DOMAIN_ONLY;
 
         public string GreylistingEngineDataDir { get; set; } = "";
-        public uint GreylistingClusterPeriod { get; set; } = 5;
+        public uint GreylistingClusterPeriod { get; set; } = Constants.DEFAULT_GREYLISTING_CLUSTER_PERIOD;
         public string ReplayDirectoryPath { get; set; } = "";
 
         public bool UseArc { get; set; } = true;
@@ -60,12 +60,12 @@ namespace XmonAgent
         /// Seven range lists per address family. The constructor fills every slot, so none is ever
         /// null.
         /// </summary>
-        public List<IP4_RANGE>[] m_lstIP4 = new List<IP4_RANGE>[7];
-        public List<IP6_RANGE>[] m_lstIP6 = new List<IP6_RANGE>[7];
+        public List<IP4_RANGE>[] m_lstIP4 = new List<IP4_RANGE>[Constants.IP_RANGE_LIST_COUNT];
+        public List<IP6_RANGE>[] m_lstIP6 = new List<IP6_RANGE>[Constants.IP_RANGE_LIST_COUNT];
 
         public XmonAgentConfiguration()
         {
-            for (uint c = 0; c < 7; c++)
+            for (uint c = 0; c < Constants.IP_RANGE_LIST_COUNT; c++)
             {
                 m_lstIP4[c] = new List<IP4_RANGE>();
                 m_lstIP6[c] = new List<IP6_RANGE>();

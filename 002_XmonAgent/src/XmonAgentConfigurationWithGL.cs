@@ -13,24 +13,24 @@ namespace XmonAgent
 	{
 		// check DWORD values in registry
 		private bool m_bGreylistingEnabled = false;
-		private uint   m_nInitialWaitRetryPeriod_m = 10; // 10 minutes
+		private uint   m_nInitialWaitRetryPeriod_m = Constants.DEFAULT_INITIAL_WAITRETRY_TIMEOUT; // 10 minutes
 		/// <summary>
 		/// 51840 minutes is 36 days times 1440 minutes per day.
 		/// </summary>
-		private uint   m_nCheckedConnectionsExpirePeriod_m = 51840; // 36 days
+		private uint   m_nCheckedConnectionsExpirePeriod_m = Constants.DEFAULT_CHECKED_CONNECTIONS_TIMEOUT; // 36 days
 		/// <summary>
 		/// 360 minutes is 6 hours.
 		/// </summary>
-		private uint   m_nNonCheckedConnectionsExpirePeriod_m = 360; // 6 hours
+		private uint   m_nNonCheckedConnectionsExpirePeriod_m = Constants.DEFAULT_NONCHECKED_CONNECTIONS_TIMEOUT; // 6 hours
 		private uint   m_nDataHashMapSize = 10000;
 		private uint   m_nDataHashMapItemListSize = 100;
-		private uint   m_nSmtpStatusCode = 451;
+		private uint   m_nSmtpStatusCode = Constants.DEFAULT_GL_REJECT_RESPONSE_CODE1;
 		private string m_strSmtpEnhancedStatusCode = "";
 		private string m_strSmtpDescription = "";
-		private bool   m_bUseSenderDomainOnly = true;
+		private bool   m_bUseSenderDomainOnly = Constants.DEFAULT_USE_SENDER_DOMAIN_ONLY;
 		private string m_strGreylistingEngineDataDir = "";
 		private bool   m_bGreylistingClusterEnabled = false;
-		private uint   m_nGreylistingClusterPeriod = 5;  // 5 minutes
+		private uint   m_nGreylistingClusterPeriod = Constants.DEFAULT_GREYLISTING_CLUSTER_PERIOD;  // 5 minutes
 		private bool   m_bClusterEnabled = false;
 		private DateTime m_dtLastUpdate;
 		
@@ -38,15 +38,15 @@ namespace XmonAgent
 		{
 			// Every one of the seven slots gets an empty list, so callers can add ranges for any
 			// level from 0 to 6 without checking for null.
-			for (UInt32 i = 0; i < 7; i++)
+			for (UInt32 i = 0; i < Constants.IP_RANGE_LIST_COUNT; i++)
 			{
 				m_lstIP4[i] = new List<IP4_RANGE>();
 				m_lstIP6[i] = new List<IP6_RANGE>();
 			}
 		}
 
-		public List<IP4_RANGE>[] m_lstIP4 = new List<IP4_RANGE>[7];
-		public List<IP6_RANGE>[] m_lstIP6 = new List<IP6_RANGE>[7];
+		public List<IP4_RANGE>[] m_lstIP4 = new List<IP4_RANGE>[Constants.IP_RANGE_LIST_COUNT];
+		public List<IP6_RANGE>[] m_lstIP6 = new List<IP6_RANGE>[Constants.IP_RANGE_LIST_COUNT];
 
 		public bool GreylistingEnabled
 		{
@@ -135,19 +135,19 @@ namespace XmonAgent
 					m_bGreylistingEnabled = (System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASGreylisting", 0)) != 0);
 					m_nDataHashMapSize = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingDataTableSize", 10000));
 					m_nDataHashMapItemListSize = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingDataTableItemListSize", 100));
-					m_nInitialWaitRetryPeriod_m = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingInitialWaitRetryPeriod", 10u));
-					m_nCheckedConnectionsExpirePeriod_m = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingCheckedConnectionsExpirePeriod", 51840u));
-					m_nNonCheckedConnectionsExpirePeriod_m = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingNonCheckedConnectionsExpirePeriod", 360u));
-					m_nSmtpStatusCode = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASRejectCode1", 451u));
+					m_nInitialWaitRetryPeriod_m = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingInitialWaitRetryPeriod", Constants.DEFAULT_INITIAL_WAITRETRY_TIMEOUT));
+					m_nCheckedConnectionsExpirePeriod_m = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingCheckedConnectionsExpirePeriod", Constants.DEFAULT_CHECKED_CONNECTIONS_TIMEOUT));
+					m_nNonCheckedConnectionsExpirePeriod_m = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingNonCheckedConnectionsExpirePeriod", Constants.DEFAULT_NONCHECKED_CONNECTIONS_TIMEOUT));
+					m_nSmtpStatusCode = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASRejectCode1", Constants.DEFAULT_GL_REJECT_RESPONSE_CODE1));
 					// The field initializers are empty, but after the first refresh the enhanced
 					// code falls back to 4.7.1 and the description to a retry message.
-					m_strSmtpEnhancedStatusCode = XmonShared.ReadRegistryKey_SafeString(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASRejectCode2", "4.7.1");
-					m_strSmtpDescription = XmonShared.ReadRegistryKey_SafeString(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASRejectCode3", "Please try again later");
+					m_strSmtpEnhancedStatusCode = XmonShared.ReadRegistryKey_SafeString(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASRejectCode2", Constants.DEFAULT_GL_REJECT_RESPONSE_CODE2);
+					m_strSmtpDescription = XmonShared.ReadRegistryKey_SafeString(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASRejectCode3", Constants.DEFAULT_GL_REJECT_RESPONSE_CODE3);
 					m_bUseSenderDomainOnly = (System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ASGreylistingUseOnlySenderDomain", 1)) != 0);
 					// Cluster greylisting defaults to on when the value is missing, while the
 					// general cluster flag below defaults to off.
 					m_bGreylistingClusterEnabled = (System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASGreylistingCluster", 1)) != 0);
-					m_nGreylistingClusterPeriod = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASGreylistingClusterPeriod", 5u));
+					m_nGreylistingClusterPeriod = System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "AgentASGreylistingClusterPeriod", Constants.DEFAULT_GREYLISTING_CLUSTER_PERIOD));
 					m_bClusterEnabled = (System.Convert.ToUInt32(XmonShared.ReadRegistryKey_Safe(@"HKEY_LOCAL_MACHINE\SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004101\Profiles\@My profile", "ClusterEnabled", 0)) != 0);
 
 					if (m_strSmtpDescription.Length > 0)
