@@ -84,7 +84,7 @@ namespace XmonAgent
       
       try
       {
-        if (m_cConfiguration != null ? m_cConfiguration.GreylistingEnabled : false)
+        if (m_cConfiguration != null && m_cConfiguration.GreylistingEnabled)
         {
           if (m_cConfiguration != null)
           {
@@ -95,7 +95,7 @@ namespace XmonAgent
           else
           {
             m_cGreylistingEngine = new XmonGreylistingEngine(10000, 100);
-            m_cGreylistingEngine.SetParameters(10u, 51840u, 360u, true);
+            m_cGreylistingEngine.SetParameters(Constants.DEFAULT_INITIAL_WAITRETRY_TIMEOUT, Constants.DEFAULT_CHECKED_CONNECTIONS_TIMEOUT, Constants.DEFAULT_NONCHECKED_CONNECTIONS_TIMEOUT, Constants.DEFAULT_USE_SENDER_DOMAIN_ONLY);
           }
 
           if (m_cMailScannerServices != null)
@@ -103,7 +103,7 @@ namespace XmonAgent
             m_cMailScannerServices.LogTextById((uint)MAILSCANNER_LOG_TEXTS.MAILSCANNER_TEXT_GREYLISTING_DATA_LOADING);
           }
 
-          if (m_cConfiguration != null ? m_cConfiguration.GreylistingEngineDataDir.Length > 0 : false)
+          if (m_cConfiguration != null && m_cConfiguration.GreylistingEngineDataDir.Length > 0)
           {
             m_cGreylistingEngine.Load(m_cConfiguration.GreylistingEngineDataDir);
           }
@@ -149,7 +149,7 @@ namespace XmonAgent
         // test.
         oValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\ExchangeServer\v15\Setup", "MsiProductMajor", 0);
 
-        if (oValue != null ? Convert.ToUInt32(oValue) >= 15 : false)
+        if (oValue != null && Convert.ToUInt32(oValue) >= 15)
         {
           nRet = EXCHANGE_VERSION.EXCHANGE_2013;
         } 
@@ -157,7 +157,7 @@ namespace XmonAgent
         {
           oValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\ExchangeServer\v14\Setup", "MsiProductMajor", 0);
 
-          if (oValue != null ? Convert.ToUInt32(oValue) == 14 : false)
+          if (oValue != null && Convert.ToUInt32(oValue) == 14)
           {
             nRet = EXCHANGE_VERSION.EXCHANGE_2010;
           }
@@ -165,7 +165,7 @@ namespace XmonAgent
           {
             oValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Exchange\Setup", "MsiProductMajor", 0);
 
-            if (oValue != null ? Convert.ToUInt32(oValue) == 8 : false)
+            if (oValue != null && Convert.ToUInt32(oValue) == 8)
             {
               nRet = EXCHANGE_VERSION.EXCHANGE_2007;
             }
@@ -234,7 +234,7 @@ namespace XmonAgent
 
     public override SmtpReceiveAgent CreateAgent(SmtpServer server)
     {
-      SmtpReceiveAgent cSmtpSendAgent = null;
+      SmtpReceiveAgent cSmtpReceiveAgent = null;
       bool bGreylistingEnabled=false;
 
       try
@@ -257,7 +257,7 @@ namespace XmonAgent
             m_cGreylistingEngine.SetParameters(m_cConfiguration.InitialWaitRetryPeriod_m, m_cConfiguration.CheckedConnectionsExpirePeriod_m, m_cConfiguration.NonCheckedConnectionsExpirePeriod_m, m_cConfiguration.UseSenderDomainOnly);
             m_cGreylistingEngine.SetCustomSmtpResponse(m_cConfiguration.SmtpStatusCode, m_cConfiguration.SmtpEnhancedStatusCode, m_cConfiguration.SmtpStatusDescription);
 
-            if (m_cConfiguration != null ? m_cConfiguration.GreylistingEngineDataDir.Length > 0 : false)
+            if (m_cConfiguration != null && m_cConfiguration.GreylistingEngineDataDir.Length > 0)
             {
               // Saves during agent creation are limited to one per 15 minutes since the last
               // export, so a burst of connections does not write the store each time.
@@ -280,7 +280,7 @@ namespace XmonAgent
               else
               {
                 m_cGreylistingEngine = new XmonGreylistingEngine(10000, 100);
-                m_cGreylistingEngine.SetParameters(10, 51840u, 360u, true);
+                m_cGreylistingEngine.SetParameters(Constants.DEFAULT_INITIAL_WAITRETRY_TIMEOUT, Constants.DEFAULT_CHECKED_CONNECTIONS_TIMEOUT, Constants.DEFAULT_NONCHECKED_CONNECTIONS_TIMEOUT, Constants.DEFAULT_USE_SENDER_DOMAIN_ONLY);
               }
 
               if (m_cMailScannerServices != null)
@@ -288,7 +288,7 @@ namespace XmonAgent
                 m_cMailScannerServices.LogTextById((uint)MAILSCANNER_LOG_TEXTS.MAILSCANNER_TEXT_GREYLISTING_DATA_LOADING);
               }
 
-              if (m_cConfiguration != null ? m_cConfiguration.GreylistingEngineDataDir.Length > 0 : false)
+              if (m_cConfiguration != null && m_cConfiguration.GreylistingEngineDataDir.Length > 0)
               {
                 m_cGreylistingEngine.Load(m_cConfiguration.GreylistingEngineDataDir);
               }
@@ -307,7 +307,7 @@ namespace XmonAgent
 
         // A null engine is passed whenever greylisting is disabled, even if one still exists from
         // earlier.
-        cSmtpSendAgent = new XmonSmtpReceiveAgent(this, bGreylistingEnabled ? m_cGreylistingEngine : null, server, m_cConfiguration);
+        cSmtpReceiveAgent = new XmonSmtpReceiveAgent(this, bGreylistingEnabled ? m_cGreylistingEngine : null, server, m_cConfiguration);
 
       } 
       catch (Exception ex)
@@ -316,7 +316,7 @@ namespace XmonAgent
       }
 
       // Returns null when agent creation failed.
-      return cSmtpSendAgent;
+      return cSmtpReceiveAgent;
     }
 
     /// <summary>
@@ -329,7 +329,7 @@ namespace XmonAgent
 
       if (m_cGreylistingEngine != null)
       {
-        if (m_cConfiguration != null ? m_cConfiguration.GreylistingEngineDataDir.Length > 0 : false)
+        if (m_cConfiguration != null && m_cConfiguration.GreylistingEngineDataDir.Length > 0)
         {
           m_cGreylistingEngine.Save(m_cConfiguration.GreylistingEngineDataDir);
         }
