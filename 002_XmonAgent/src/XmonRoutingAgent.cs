@@ -13,7 +13,7 @@ namespace XmonAgent
                 m_cConfiguration = pConfiguration;
                 base.OnSubmittedMessage += OnScanMessage;
 
-                for (int i = 0; i < 22; i++)
+                for (int i = 0; i < (int)SMTPParam.ESEADET_SP_COUNT; i++)
                 {
                     m_arrScanParams[i] = "";
                 }
@@ -108,7 +108,7 @@ namespace XmonAgent
                 if (bDiagnostic && cMailScannerServices != null)
                 {
                     string dbgLine = string.Format(
-                        XmonShared.GetResourceDbgString(2046u,
+                        XmonShared.GetResourceDbgString(Constants.IDS_AGENT_ON_SUBMISSION,
                         "{0}"),
                         System.Threading.Thread.CurrentThread.ManagedThreadId);
                     
@@ -302,7 +302,7 @@ namespace XmonAgent
                 {
                     if (bDiagnostic && cMailScannerServices != null)
                     {
-                        cMailScannerServices.LogTextById(2010u);
+                        cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_DROPPING_MESSAGE);
                     }
 
                     m_cEventSource.Delete();
@@ -313,7 +313,7 @@ namespace XmonAgent
                     System.IO.Stream cStream = null;
                     string quarantineMessageIdGuid = "";
 
-                    bool bQuarantineInternalMessages = m_cConfiguration != null ? m_cConfiguration.QuarantineInternalMessages : false;
+                    bool bQuarantineInternalMessages = m_cConfiguration != null && m_cConfiguration.QuarantineInternalMessages;
                     bool bQuarantineMessage = ((!m_bIsInternalMessage || bQuarantineInternalMessages) && statusCode == 1 && (m_cConfiguration != null && (m_cConfiguration.QuarantineType == 1 || m_cConfiguration.QuarantineType == 2)));
 
                     bool bQuarantinePrepared = false;
@@ -336,13 +336,13 @@ namespace XmonAgent
                         {
                             if (cMailScannerServices != null)
                             {
-                                cMailScannerServices.LogTextById(2020u);
+                                cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_INVALID_QUARANTINE_DATA);
                             }
                         }
                         else
                         {
                             cMimeDocument = new Microsoft.Exchange.Data.Mime.MimeDocument();
-                            cStream = (System.IO.Stream)cMimeDocument.GetLoadStream();
+                            cStream = cMimeDocument.GetLoadStream();
                             quarantineMessageIdGuid = System.Guid.NewGuid().ToString();
 
                             XmonShared.BeginQuarantineMail(cStream,
@@ -362,13 +362,13 @@ namespace XmonAgent
                     {
                         if (bDiagnostic && cMailScannerServices != null)
                         {
-                            cMailScannerServices.LogTextById(2015u);
+                            cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_RELOADING_MESSAGE_FROM_FILE);
                         }
 
                         if (cStream == null)
                         {
                             cMimeDocument = new Microsoft.Exchange.Data.Mime.MimeDocument();
-                            cStream = (System.IO.Stream)cMimeDocument.GetLoadStream();
+                            cStream = cMimeDocument.GetLoadStream();
                         }
 
                         m_cShmemStream.Update(
@@ -389,7 +389,7 @@ namespace XmonAgent
                     {
                         if (bDiagnostic && cMailScannerServices != null)
                         {
-                            cMailScannerServices.LogTextById(2016u);
+                            cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_QUARANTINING_MESSAGE);
                         }
 
                         bool bRet = true;
@@ -418,7 +418,7 @@ namespace XmonAgent
                             {
                                 if (cMailScannerServices != null)
                                 {
-                                    cMailScannerServices.LogTextById(2029u);
+                                    cMailScannerServices.LogTextById(Constants.IDS_AGENT_ERROR_MOVING_MESSAGE_TO_QUARANTINE);
                                 }
                             }
                         }
@@ -466,15 +466,15 @@ namespace XmonAgent
                     XmonShared.QueryPerformanceFrequencySafe(out nPerformanceFrequency);
 
                     double dPerformanceCount =
-                        (double)1000 * (nPerformanceCounterStop_OnScanFinished - m_nPerformanceCounterStart_OnScan) / nPerformanceFrequency;
+                        1000.0 * (nPerformanceCounterStop_OnScanFinished - m_nPerformanceCounterStart_OnScan) / nPerformanceFrequency;
 
                     double dPerformanceCountTotal =
-                        (double)1000 * (nPerformanceCounterStop_OnScanFinished - nPerformanceCounterStart_OnScanFinished + (m_nPerformanceCounterStop_OnScan - m_nPerformanceCounterStart_OnScan)) / nPerformanceFrequency;
+                        1000.0 * (nPerformanceCounterStop_OnScanFinished - nPerformanceCounterStart_OnScanFinished + (m_nPerformanceCounterStop_OnScan - m_nPerformanceCounterStart_OnScan)) / nPerformanceFrequency;
 
                     if (bDiagnostic)
                     {
                         string message = string.Format(
-                            XmonShared.GetResourceDbgString(2041u,
+                            XmonShared.GetResourceDbgString(Constants.IDS_AGENT_PERFORMANCE_REPORT,
                             "{0},{1},{2},{3},{4}"),
                             dPerformanceCount,
                             dPerformanceCountTotal,
@@ -493,7 +493,7 @@ namespace XmonAgent
                         try
                         {
                             uint dummyOut = 0;
-                            uint outSize = (uint)uint.MaxValue;
+                            uint outSize = uint.MaxValue;
                             unsafe
                             {
                                 uint[] statistics = { (uint)IStatisticsHandler.SVCSTATSCOMMANDS.SVCSTAT_IOCTRL_UPDATE_SCANNING_TIME,
