@@ -137,8 +137,8 @@ namespace XmonAgent
 
             string sTempFilePath = null;
             string sShmemName = null;
+            uint uiShmemDataOffset = 0;
             uint uiShmemDataSize = 0;
-            uint uiLengthOffset = 0;
 
 
             using (System.IO.Stream cMimeReadStream = args.MailItem.GetMimeReadStream())
@@ -158,8 +158,8 @@ namespace XmonAgent
                     m_cShmemStream,
                     cMimeReadStream,
                     ref sShmemName,
+                    ref uiShmemDataOffset,
                     ref uiShmemDataSize,
-                    ref uiLengthOffset,
                     ref sTempFilePath);
 
                 cMimeReadStream.Close();
@@ -175,13 +175,11 @@ namespace XmonAgent
 
                 uint uiRecipientCategory = XmonShared.GetRecipientsCategoryFlags(args.MailItem.Recipients,cMailScannerServices,bDiagnostic);
 
-                uint len = uiShmemDataSize;
-
                 sRet = DkimSignPInvoke(
                     sMailSource.ToLower(),
                     sShmemName,
-                    uiLengthOffset,
-                    len,
+                    uiShmemDataSize,
+                    uiShmemDataOffset,
                     sTempFilePath,
                     uiRecipientCategory,
                     recipientsList);
