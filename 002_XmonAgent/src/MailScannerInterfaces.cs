@@ -59,8 +59,7 @@ namespace XmonAgent
     }
 
     /// <summary>
-    /// Request codes of IMailScannerServices.Ioctl. SPF (6) and ARC (9) are written as literals by
-    /// XmonSmtpReceiveAgent.
+    /// Request codes of IMailScannerServices.Ioctl.
     /// </summary>
     public enum _MAILSCANNER_IOCTL_CODE : uint
     {

@@ -111,12 +111,12 @@ namespace XmonAgent
 		/// <summary>
 		/// Scanner call summary parameters
 		/// </summary>
-		private readonly string[] m_arrScanParams = new string[22];
+		private readonly string[] m_arrScanParams = new string[(int)SMTPParam.ESEADET_SP_COUNT];
 
 		/// <summary>
 		/// Scanner call summary number parameters
 		/// </summary>
-		private readonly uint[] m_arrScanNParams = new uint[11];
+		private readonly uint[] m_arrScanNParams = new uint[(int)SMTPNParam.ESEADET_SNP_COUNT];
 
 		/// <summary>
 		/// Performance counter at the full start of scan process
@@ -209,7 +209,7 @@ namespace XmonAgent
 
 				// Every slot starts as an empty string, so slots the scan step leaves unset reach
 				// the scanner as "" rather than null.
-				for (int i = 0; i < 22; i++)
+				for (int i = 0; i < (int)SMTPParam.ESEADET_SP_COUNT; i++)
 					this.m_arrScanParams[i] = "";
 				if (this.m_cConfiguration != null)
 				{
@@ -237,8 +237,7 @@ namespace XmonAgent
 			{
 				try
 				{
-					uint status_code = this.m_cConfiguration.SmtpRejectResponseStatusCode;
-					return new SmtpResponse(status_code.ToString(), this.m_cConfiguration.SmtpRejectResponseEnhancedStatusCode, strCustomRejectMessage);
+					return new SmtpResponse(this.m_cConfiguration.SmtpRejectResponseStatusCode.ToString(), this.m_cConfiguration.SmtpRejectResponseEnhancedStatusCode, strCustomRejectMessage);
 				}
 				catch (Exception ex)
 				{
@@ -247,45 +246,39 @@ namespace XmonAgent
 			}
 			try
 			{
-				uint status_code = this.m_cConfiguration.SmtpRejectResponseStatusCode;
-				return new SmtpResponse(status_code.ToString(), this.m_cConfiguration.SmtpRejectResponseEnhancedStatusCode, this.m_cConfiguration.SmtpRejectResponse);
+				return new SmtpResponse(this.m_cConfiguration.SmtpRejectResponseStatusCode.ToString(), this.m_cConfiguration.SmtpRejectResponseEnhancedStatusCode, this.m_cConfiguration.SmtpRejectResponse);
 			}
 			catch (Exception ex)
 			{
 				XmonShared.LogError("XmonSmtpAgent: Failed to create SMTP response. " + ex.ToString());
 			}
-			uint status_code_invalid = 554;
-			return new SmtpResponse(status_code_invalid.ToString(), "5.6.0", new string[1] { "Invalid content" });
+			return new SmtpResponse(Constants.DEFAULT_REJECT_RESPONSE_CODE1.ToString(), Constants.DEFAULT_REJECT_RESPONSE_CODE2, Constants.DEFAULT_REJECT_RESPONSE_CODE3);
 		}
 
 		private SmtpResponse GetCustomSMTPTemporaryRejectResponse()
 		{
 			try
 			{
-				uint status_code = this.m_cConfiguration.SmtpTemporaryRejectResponseStatusCode;
-				return new SmtpResponse(status_code.ToString(), this.m_cConfiguration.SmtpTemporaryRejectResponseEnhancedStatusCode, this.m_cConfiguration.SmtpTemporaryRejectResponse);
+				return new SmtpResponse(this.m_cConfiguration.SmtpTemporaryRejectResponseStatusCode.ToString(), this.m_cConfiguration.SmtpTemporaryRejectResponseEnhancedStatusCode, this.m_cConfiguration.SmtpTemporaryRejectResponse);
 			}
 			catch (Exception ex)
 			{
 				XmonShared.LogError("XmonSmtpAgent: Failed to create SMTP response. " + ex.ToString());
 			}
-			uint status_code_bad = 471;
-			return new SmtpResponse(status_code_bad.ToString(), "4.7.0", new string[1] { "Please try again later" });
+			return new SmtpResponse(Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE1.ToString(), Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE2, Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE3);
 		}
 
 		private SmtpResponse GetCustomSMTPSpfRejectResponse()
 		{
 			try
 			{
-				uint status_code = this.m_cConfiguration.SmtpSpfRejectResponseStatusCode;
-				return new SmtpResponse(status_code.ToString(), this.m_cConfiguration.SmtpSpfRejectResponseEnhancedStatusCode, this.m_cConfiguration.SmtpSpfRejectResponse);
+				return new SmtpResponse(this.m_cConfiguration.SmtpSpfRejectResponseStatusCode.ToString(), this.m_cConfiguration.SmtpSpfRejectResponseEnhancedStatusCode, this.m_cConfiguration.SmtpSpfRejectResponse);
 			}
 			catch (Exception ex)
 			{
 				XmonShared.LogError("XmonSmtpAgent: Failed to create SMTP response. " + ex.ToString());
 			}
-			uint status_code_invalid = 550;
-			return new SmtpResponse(status_code_invalid.ToString(), "5.7.1", new string[1] { "SPF check failed" });
+			return new SmtpResponse(Constants.DEFAULT_SPF_REJECT_RESPONSE_CODE1.ToString(), Constants.DEFAULT_SPF_REJECT_RESPONSE_CODE2, Constants.DEFAULT_SPF_REJECT_RESPONSE_CODE3);
 		}
 
 		private string ExtractOriginatingIPAdressFromHeader(string strHeaderOriginalIP)
@@ -349,13 +342,13 @@ namespace XmonAgent
 								// bytes. So the flag reaches the scanner as the character '0'
 								// (MAIL FROM stage) or '1' (end-of-headers stage), followed by a
 								// NUL.
-								sw.Write((int)(0));
-								sw.Write((char)'\0');
+								sw.Write(0);
+								sw.Write('\0');
 							}
 							else
 							{
-								sw.Write((int)(1));
-								sw.Write((char)'\0');
+								sw.Write(1);
+								sw.Write('\0');
 							}
 							sw.Flush();
 						}
@@ -375,7 +368,7 @@ namespace XmonAgent
 							{
 								cMailScannerServices.Ioctl(
 									0,
-									6,
+									(uint)_MAILSCANNER_IOCTL_CODE.MAILSCANNER_IOCTL_CODE_SPF_CHECK,
 									(IntPtr)bp,
 									(uint)memoryStream.Length,
 									(IntPtr)arrnResultp,
@@ -497,7 +490,7 @@ namespace XmonAgent
 							{
 								cMailScannerServices.Ioctl(
 									0,
-									9,
+									(uint)_MAILSCANNER_IOCTL_CODE.MAILSCANNER_IOCTL_CODE_ARC_CHECK,
 									(IntPtr)bp,
 									(uint)memoryStream.Length,
 									(IntPtr)arrnResultp,
@@ -586,25 +579,25 @@ namespace XmonAgent
 					return false;
 
 				Header[] arrHeaders = args.Headers.FindAll(HeaderId.Received);
-				string s1 = null;
+				string sReceivedFrom = null;
 				IPAddress ip = null;
 				bool bLogDiagnostic = m_bLogDiagnostic && cMailScannerServices != null;
 				bool bFound = false;
 
 				for (int i = 0; i < arrHeaders.Length; i++)
 				{
-					s1 = ((ReceivedHeader)arrHeaders[i]).FromTcpInfo;
-					if (s1 == null)
+					sReceivedFrom = ((ReceivedHeader)arrHeaders[i]).FromTcpInfo;
+					if (sReceivedFrom == null)
 					{
-						s1 = ((ReceivedHeader)arrHeaders[i]).From;
-						if (s1 == null)
+						sReceivedFrom = ((ReceivedHeader)arrHeaders[i]).From;
+						if (sReceivedFrom == null)
 						{
 							continue;
 						}
 					}
 
 					bool bIpParsed = false;
-					foreach (Match match in m_reIpRegex.Matches(s1))
+					foreach (Match match in m_reIpRegex.Matches(sReceivedFrom))
 					{
 						if (match.Success)
 						{
@@ -632,7 +625,7 @@ namespace XmonAgent
 					{
 						// A skipped hop sets ip to null, so the next header is examined instead of
 						// stopping here.
-						if (IsPrivateOrLoopback(ip) || IsOnTheList(ip, ref cMailScannerServices, 6))
+						if (IsPrivateOrLoopback(ip) || IsOnTheList(ip, ref cMailScannerServices, Constants.INFRASTRUCTURE_IP_LIST))
 						{
 							ip = null;
 							continue;
@@ -743,7 +736,7 @@ namespace XmonAgent
 				// A private, loopback or listed last hop means the real sender must be taken from
 				// the Received headers at end of headers.
 				this.m_bGetIpFromReceivedHeaders = IsPrivateOrLoopback(this.m_ipLastExternal)
-					|| IsOnTheList(this.m_ipLastExternal, ref cMailScannerServices, 6);
+					|| IsOnTheList(this.m_ipLastExternal, ref cMailScannerServices, Constants.INFRASTRUCTURE_IP_LIST);
 
 				bool bLogDiagnostic = this.m_bLogDiagnostic && cMailScannerServices != null;
 				try
@@ -938,7 +931,7 @@ namespace XmonAgent
 							source.RejectCommand(cSmtpResponse);
 							if (bLogDiagnostic)
 							{
-								cMailScannerServices.LogTextById(2012);
+								cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_REJECTING_MESSAGE_WITH_CUSTOM_RESPONSE);
 							}
 						}
 						else
@@ -946,7 +939,7 @@ namespace XmonAgent
 							source.RejectCommand(SmtpResponse.InvalidContent);
 							if (bLogDiagnostic)
 							{
-								cMailScannerServices.LogTextById(2011);
+								cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_REJECTING_MESSAGE);
 							}
 						}
 					}
@@ -1022,15 +1015,15 @@ namespace XmonAgent
 
 					if (bLogDiagnostic)
 					{
-						cMailScannerServices.LogTextById(2204);
-						cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(2225, "{0},{1}"),
+						cMailScannerServices.LogTextById(Constants.IDS_GL_RCPT_COMMAND);
+						cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(Constants.IDS_GL_IP_ADDRESSES, "{0},{1}"),
 														m_ipLastExternal.ToString(),
 														m_ipRemoteEndpoint.ToString()));
 					}
 
 					int nGreylistingComputedScore = 0;
 					Int64 nSenderReputationIP = 0;
-					GL_RESULT eGreylistingResult = (GL_RESULT)GL_RESULT.GL_RESULT_NONE;
+					GL_RESULT eGreylistingResult = GL_RESULT.GL_RESULT_NONE;
 
 					uint nSpamFlags = 0;
 					int nIpBelongsToListType = -1;
@@ -1087,7 +1080,7 @@ namespace XmonAgent
 										string sFoundListType = "N/A";
 										if (nIpBelongsToListType != -1 && nIpBelongsToListType < Constants.IP_RANGE_LIST_TYPES_STR.Length)
 											sFoundListType = Constants.IP_RANGE_LIST_TYPES_STR[nIpBelongsToListType];
-										cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(2226, "{0}"),
+										cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(Constants.IDS_GL_WHITELISTED_IP, "{0}"),
 																	ipWhitelistedAddress.ToString(),
 																	sFoundListType));
 									}
@@ -1098,7 +1091,7 @@ namespace XmonAgent
 
 					// A result of zero means no bypass was decided, and only then is the engine
 					// consulted. After the call, zero is treated as a pass.
-					if ((int)eGreylistingResult == 0)
+					if (eGreylistingResult == GL_RESULT.GL_RESULT_NONE)
 					{
 						eGreylistingResult = this.m_cGreylistingEngine.CheckConnection(this.m_cSmtpServer,
 															source,
@@ -1127,7 +1120,7 @@ namespace XmonAgent
 						}
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(2207, "{0}"), nSpamFlags));
+							cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(Constants.IDS_GL_AUTHORIZED_CONNECTION_1, "{0}"), nSpamFlags));
 						}
 					} // separeted to another if to see greylisting life
 					else if (eGreylistingResult == GL_RESULT.GL_RESULT_REJECT)
@@ -1146,10 +1139,10 @@ namespace XmonAgent
 												1);
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2208);
+							cMailScannerServices.LogTextById(Constants.IDS_GL_ACTION_REJECT);
 						}
 					}
-					else if ((int)eGreylistingResult == 0)
+					else if (eGreylistingResult == GL_RESULT.GL_RESULT_NONE)
 					{
 						// A score of 1 is always logged as a score pass, even when LogAllMessages
 						// is off.
@@ -1182,14 +1175,14 @@ namespace XmonAgent
 						}
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2210);
+							cMailScannerServices.LogTextById(Constants.IDS_GL_ACTION_NONE);
 						}
 					}
 					else if (eGreylistingResult == GL_RESULT.GL_RESULT_WAIT_FOR_HEADERS)
 					{
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2209);
+							cMailScannerServices.LogTextById(Constants.IDS_GL_ACTION_WAIT_FOR_EOD);
 						}
 					}
 				}
@@ -1220,7 +1213,7 @@ namespace XmonAgent
 					bool bLogDiagnostic = cMailScannerServices != null && this.m_bLogDiagnostic;
 					if (bLogDiagnostic)
 					{
-						cMailScannerServices.LogTextById(2213);
+						cMailScannerServices.LogTextById(Constants.IDS_GL_CHECKING_CONNECTION_WITH_HEADERS);
 					}
 					RoutingAddress senderAddress = args.MailItem.FromAddress;
 					// A null reverse path would give greylisting no sender, so the From header
@@ -1230,7 +1223,7 @@ namespace XmonAgent
 						Header fromHeader = args.Headers.FindFirst(HeaderId.From);
 						if (fromHeader != null)
 						{
-							if (((MimeNode)fromHeader).FirstChild is MimeRecipient mimeRecipient) // use email from the From email header
+							if (fromHeader.FirstChild is MimeRecipient mimeRecipient) // use email from the From email header
 							{
 								senderAddress = new RoutingAddress(mimeRecipient.Email);
 							}
@@ -1274,7 +1267,7 @@ namespace XmonAgent
 
 					int nGreylistingComputedScore = 0;
 					Int64 nSenderReputationIP = 0;
-					GL_RESULT eGreylistingResult = (GL_RESULT)GL_RESULT.GL_RESULT_NONE;
+					GL_RESULT eGreylistingResult = GL_RESULT.GL_RESULT_NONE;
 
 					uint nSpamFlags = 0;
 
@@ -1285,7 +1278,7 @@ namespace XmonAgent
 						eGreylistingResult = GL_RESULT.GL_RESULT_BYPASS_ANTISPAM;
 					}
 
-					if ((int)eGreylistingResult == 0)
+					if (eGreylistingResult == GL_RESULT.GL_RESULT_NONE)
 					{
 						eGreylistingResult = this.m_cGreylistingEngine.CheckConnectionWithHeaders(this.m_cSmtpServer,
 																source,
@@ -1312,7 +1305,7 @@ namespace XmonAgent
 						}
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(2207, "{0}"), nSpamFlags));
+							cMailScannerServices.LogText(string.Format(XmonShared.GetResourceDbgString(Constants.IDS_GL_AUTHORIZED_CONNECTION_1, "{0}"), nSpamFlags));
 						}
 					} // separeted to another if to see greylisting life
 					else if (eGreylistingResult == GL_RESULT.GL_RESULT_REJECT)
@@ -1330,10 +1323,10 @@ namespace XmonAgent
 												1);
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2208);
+							cMailScannerServices.LogTextById(Constants.IDS_GL_ACTION_REJECT);
 						}
 					}
-					else if ((int)eGreylistingResult == 0)
+					else if (eGreylistingResult == GL_RESULT.GL_RESULT_NONE)
 					{
 						if (nGreylistingComputedScore == 1)
 						{
@@ -1364,13 +1357,13 @@ namespace XmonAgent
 						}
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2210);
+							cMailScannerServices.LogTextById(Constants.IDS_GL_ACTION_NONE);
 						}
 					}
 				}
 				else if (cMailScannerServices != null && m_bLogDiagnostic)
 				{
-					cMailScannerServices.LogTextById(2214);
+					cMailScannerServices.LogTextById(Constants.IDS_GL_IGNORED_EOD_COMMAND);
 				}
 			}
 			catch (System.Exception ex)
@@ -1388,7 +1381,7 @@ namespace XmonAgent
 				Header cFromHeader = args.Headers.FindFirst("From");
 				if (cFromHeader != null)
 				{
-					if (((MimeNode)cFromHeader).FirstChild is MimeRecipient cEmail)
+					if (cFromHeader.FirstChild is MimeRecipient cEmail)
 					{
 						this.m_sFromHeader = cEmail.Email;
 					}
@@ -1673,7 +1666,7 @@ namespace XmonAgent
 						source.RejectMessage(cSmtpResponse);
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2012);
+							cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_REJECTING_MESSAGE_WITH_CUSTOM_RESPONSE);
 						}
 					}
 					else
@@ -1681,7 +1674,7 @@ namespace XmonAgent
 						source.RejectMessage(SmtpResponse.InvalidContent);
 						if (bLogDiagnostic)
 						{
-							cMailScannerServices.LogTextById(2011);
+							cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_REJECTING_MESSAGE);
 						}
 					}
 					rejected = true;
@@ -1756,7 +1749,7 @@ namespace XmonAgent
 
 				if (bLogDiagnostic && cMailScannerServices != null)
 				{
-					string sLogmsg = string.Format(XmonShared.GetResourceDbgString(2045, "{0}"), Thread.CurrentThread.ManagedThreadId);
+					string sLogmsg = string.Format(XmonShared.GetResourceDbgString(Constants.IDS_AGENT_ON_EOD, "{0}"), Thread.CurrentThread.ManagedThreadId);
 					cMailScannerServices.LogText(sLogmsg);
 				}
 
@@ -1779,7 +1772,7 @@ namespace XmonAgent
 						// Multiple From mailboxes are joined with '|', and a separator is added
 						// only when both sides are non-empty. Example: "a@x" and "b@y" give
 						// "a@x|b@y"; display names "" and "Bob" give "Bob".
-						for (MimeRecipient cMimeRecipient = ((MimeNode)cHeader).FirstChild as MimeRecipient; cMimeRecipient != null; cMimeRecipient = ((MimeNode)cMimeRecipient).NextSibling as MimeRecipient)
+						for (MimeRecipient cMimeRecipient = cHeader.FirstChild as MimeRecipient; cMimeRecipient != null; cMimeRecipient = cMimeRecipient.NextSibling as MimeRecipient)
 						{
 							if ((sSenderEmail.Length > 0) && (!string.IsNullOrEmpty(cMimeRecipient.Email)))
 							{
@@ -1801,23 +1794,23 @@ namespace XmonAgent
 				string sSenderIP = args.SmtpSession.LastExternalIPAddress != null ? args.SmtpSession.LastExternalIPAddress.ToString() : args.SmtpSession.RemoteEndPoint != null && args.SmtpSession.RemoteEndPoint.Address != null ? args.SmtpSession.RemoteEndPoint.Address.ToString() : string.Empty;
 
 				// store them for scanner ioctl call
-				this.m_arrScanParams[4] = sSubject;
-				this.m_arrScanParams[3] = XmonShared.GetRecipients(args.MailItem);
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_SUBJECT] = sSubject;
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_RECIPIENT] = XmonShared.GetRecipients(args.MailItem);
 
-				this.m_arrScanParams[5] = sSenderMailFrom;
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_SENDER] = sSenderMailFrom;
 				this.m_arrScanParams[1] = sSenderIP;
-				this.m_arrScanParams[2] = args.MailItem?.OriginatingDomain;
-				this.m_arrScanParams[9] = XmonShared.GetHeaderValue(args.MailItem?.Message?.MimeDocument, "Message-ID", false);
-				this.m_arrScanParams[6] = XmonShared.GetAttachmentNames(args.MailItem?.Message?.Attachments);
-				this.m_arrScanParams[13] = XmonShared.GetRecipients(args.MailItem?.Message?.To);
-				this.m_arrScanParams[14] = XmonShared.GetRecipients(args.MailItem?.Message?.Cc);
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_SERVER_ID] = args.MailItem?.OriginatingDomain;
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_MSG_ID] = XmonShared.GetHeaderValue(args.MailItem?.Message?.MimeDocument, "Message-ID", false);
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_ATTACH_NAMES] = XmonShared.GetAttachmentNames(args.MailItem?.Message?.Attachments);
+				this.m_arrScanParams[(int)SMTPParam.REALLY_TO] = XmonShared.GetRecipients(args.MailItem?.Message?.To);
+				this.m_arrScanParams[(int)SMTPParam.REALLY_CC] = XmonShared.GetRecipients(args.MailItem?.Message?.Cc);
 				this.m_arrScanParams[15] = this.m_sLastAutoExternalIp;
-				this.m_arrScanParams[16] = sSenderEmail;
-				this.m_arrScanParams[17] = sSenderName;
-				this.m_arrScanParams[18] = XmonShared.GetRecipients(args.MailItem?.Message?.ReplyTo);
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_APOP_USER] = sSenderEmail;
+				this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_DISPLAY_NAME] = sSenderName;
+				this.m_arrScanParams[(int)SMTPParam.REPLAY_DATA] = XmonShared.GetRecipients(args.MailItem?.Message?.ReplyTo);
 				this.m_arrScanParams[19] = args.SmtpSession.RemoteEndPoint?.Address?.ToString() ?? string.Empty;
-				this.m_arrScanParams[20] = XmonShared.GetRecipients(args.MailItem?.Message?.Bcc);
-				this.m_arrScanParams[21] = XmonShared.GetDocumentReferenceLinks(args.MailItem.Message.MimeDocument);
+				this.m_arrScanParams[(int)SMTPParam.ES_SP_BCC] = XmonShared.GetRecipients(args.MailItem?.Message?.Bcc);
+				this.m_arrScanParams[(int)SMTPParam.ES_SP_REFERENCE_LINKS] = XmonShared.GetDocumentReferenceLinks(args.MailItem.Message.MimeDocument);
 				bool bOrigSourceIp = false;
 				// The original-IP header overrides slots 1 and 15 and raises
 				// ON_DATA__ORIGINAL_IP_FROM_HEADER.
@@ -1905,7 +1898,7 @@ namespace XmonAgent
 													args?.SmtpSession?.HelloDomain ?? string.Empty,
 													0,
 													routingAddress,
-													this.m_arrScanParams[3],
+													this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_RECIPIENT],
 													(uint)eNdrResult,
 													3);
 							return;
@@ -1968,24 +1961,24 @@ namespace XmonAgent
 
 					// The stream position goes in slots 3 and 9, the bytes read in slot 4, and the
 					// total size in slot 0.
-					this.m_arrScanNParams[3] = nStreamPos;
-					this.m_arrScanNParams[4] = nStreamSizeRead;
-					this.m_arrScanNParams[9] = nStreamPos;
-					this.m_arrScanParams[8] = sStreamFilePath;
-					this.m_arrScanParams[7] = sShmemName;
+					this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_MSG_SIZE] = nStreamPos;
+					this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_STREAM_SIZE_OFFSET] = nStreamSizeRead;
+					this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_SHMEM_OFFSET] = nStreamPos;
+					this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_TEMPFILE_PATH] = sStreamFilePath;
+					this.m_arrScanParams[(int)SMTPParam.ESEADET_SP_SHMEM] = sShmemName;
 					cStreamSource.Close();
 				}
 
 				// prepare scanner call
-				this.m_arrScanNParams[0] = nStreamSize;
-				this.m_arrScanNParams[5] = ((uint)(XmonShared.XmonEvents.ON_DATA));
-				this.m_arrScanNParams[1] = (uint)(bIsSignedMessage ? XmonShared.XmonFlags.ON_DATA__MESSAGE_IS_SIGNED : XmonShared.XmonFlags.XMON_FLAGS_NONE) |
+				this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_STREAM_SIZE] = nStreamSize;
+				this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_NTFY_CLIENT] = ((uint)(XmonShared.XmonEvents.ON_DATA));
+				this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_IO_FLAGS] = (uint)(bIsSignedMessage ? XmonShared.XmonFlags.ON_DATA__MESSAGE_IS_SIGNED : XmonShared.XmonFlags.XMON_FLAGS_NONE) |
 											(uint)(bIsEncryptedMessage ? XmonShared.XmonFlags.ON_DATA__MESSAGE_IS_ENCRYPTED : XmonShared.XmonFlags.XMON_FLAGS_NONE) |
 											(uint)(this.m_bBypassAntispam ? XmonShared.XmonFlags.ON_DATA__ANTISPAM_BYPASS_REQUESTED : XmonShared.XmonFlags.XMON_FLAGS_NONE) |
 											(uint)(this.m_bIsInternalMessage ? XmonShared.XmonFlags.ON_DATA__MESSAGE_IS_INTERNAL : XmonShared.XmonFlags.XMON_FLAGS_NONE) |
 											nSpamFlags |
 											(uint)(bOrigSourceIp ? XmonShared.XmonFlags.ON_DATA__ORIGINAL_IP_FROM_HEADER : XmonShared.XmonFlags.XMON_FLAGS_NONE);
-				this.m_arrScanNParams[6] = nCategories;
+				this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_IO_FLAGS_EXT] = nCategories;
 				this.m_arrScanNParams[8] = ((uint)(eNdrResult));
 				// INIT_NC means SPF never ran for this message and is sent as UInt32.MaxValue in
 				// slot 7. Slot 10 always carries the raw value.
@@ -2072,7 +2065,7 @@ namespace XmonAgent
 
 			try
 			{
-				int iScannerReturnValue = arrResultNData[2];
+				int iScannerReturnValue = arrResultNData[(int)SMTPResultNParam.ESEADET_SRNP_NORMALIZED_STATUS];
 
 				switch (iScannerReturnValue)
 				{
@@ -2082,7 +2075,7 @@ namespace XmonAgent
 						{
 							if (bLogDiagnostic && cMailScannerServices != null)
 							{
-								cMailScannerServices.LogTextById(2010);
+								cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_DROPPING_MESSAGE);
 							}
 							this.m_cEventSource.RejectMessage(SmtpResponse.NoopOk);
 							break;
@@ -2095,7 +2088,7 @@ namespace XmonAgent
 								this.m_cEventSource.RejectMessage(cSmtpResponse);
 								if (bLogDiagnostic && cMailScannerServices != null)
 								{
-									cMailScannerServices.LogTextById(2012);
+									cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_REJECTING_MESSAGE_WITH_CUSTOM_RESPONSE);
 								}
 							}
 							else
@@ -2103,7 +2096,7 @@ namespace XmonAgent
 								this.m_cEventSource.RejectMessage(SmtpResponse.InvalidContent);
 								if (bLogDiagnostic && cMailScannerServices != null)
 								{
-									cMailScannerServices.LogTextById(2011);
+									cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_REJECTING_MESSAGE);
 								}
 							}
 							break;
@@ -2118,18 +2111,18 @@ namespace XmonAgent
 								this.m_cEventSource.RejectMessage(cSmtpResponse);
 								if (bLogDiagnostic && cMailScannerServices != null)
 								{
-									cMailScannerServices.LogTextById(2022);
+									cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_TEMPORARILY_REJECTING_MESSAGE_WITH_CUSTOM_RESPONSE);
 								}
 							}
 							else
 							{
 								this.m_cEventSource.RejectMessage(
-										new SmtpResponse(((UInt32)(471)).ToString(),
-										"4.7.0",
-										new string[] { "Please try again later" }));
+										new SmtpResponse(Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE1.ToString(),
+										Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE2,
+										Constants.DEFAULT_TEMPORARY_REJECT_RESPONSE_CODE3));
 								if (bLogDiagnostic && cMailScannerServices != null)
 								{
-									cMailScannerServices.LogTextById(2021);
+									cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_TEMPORARILY_REJECTING_MESSAGE);
 								}
 							}
 							break;
@@ -2160,7 +2153,7 @@ namespace XmonAgent
 									{
 										if (cMailScannerServices != null)
 										{
-											cMailScannerServices.LogTextById(2020);
+											cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_INVALID_QUARANTINE_DATA);
 										}
 									}
 									else
@@ -2174,7 +2167,7 @@ namespace XmonAgent
 															this.m_arrScanParams,
 															sQuarantineMessageId,
 															this.m_cConfiguration.QuarantineMailbox,
-															arrResultNData[4],
+															arrResultNData[(int)SMTPResultNParam.ESEADET_SRNP_IO_FLAGS],
 															arrResultData);
 										bQuarantineBeginCall = true;
 									}
@@ -2182,11 +2175,11 @@ namespace XmonAgent
 							}
 
 							// prepare a mail stream according to the scan results
-							if ((arrResultNData[4] & 512) != 0) // ON_DATA__CONTENT_CHANGED
+							if ((arrResultNData[(int)SMTPResultNParam.ESEADET_SRNP_IO_FLAGS] & (int)IOFlags.IO_FLAG_MESSAGE_MODIFIED) != 0)
 							{
 								if (cMailScannerServices != null && bLogDiagnostic)
 								{
-									cMailScannerServices.LogTextById(2015);
+									cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_RELOADING_MESSAGE_FROM_FILE);
 								}
 								if (cMimeDocumentStream == null)
 								{
@@ -2194,7 +2187,7 @@ namespace XmonAgent
 									cMimeDocumentStream = cMimeDocument.GetLoadStream();
 								}
 
-								this.m_cShmemStream.Update(arrResultData[0], (UInt32)(arrResultNData[5]));
+								this.m_cShmemStream.Update(arrResultData[(int)SMTPResultParam.ESEADET_SRP_RESULT_MESSAGE_SHMEM], (UInt32)(arrResultNData[(int)SMTPResultNParam.ESEADET_SRNP_RESULT_MESSAGE_SIZE]));
 								XmonShared.LoadMIMEStreamFromMemoryMappedFile(this.m_cShmemStream, cMimeDocumentStream);
 							}
 							else if (bQuarantineBeginCall)
@@ -2211,7 +2204,7 @@ namespace XmonAgent
 							{
 								if (cMailScannerServices != null && bLogDiagnostic)
 								{
-									cMailScannerServices.LogTextById(2016);
+									cMailScannerServices.LogTextById(Constants.IDS_AGENT_LOG_QUARANTINING_MESSAGE);
 								}
 
 								bool bDoQuarantineOK = true;
@@ -2241,7 +2234,7 @@ namespace XmonAgent
 									}
 									else if (cMailScannerServices != null)
 									{
-										cMailScannerServices.LogTextById(2029);
+										cMailScannerServices.LogTextById(Constants.IDS_AGENT_ERROR_MOVING_MESSAGE_TO_QUARANTINE);
 									}
 								}
 								else
@@ -2318,10 +2311,10 @@ namespace XmonAgent
 
 					if (bLogDiagnostic)
 					{
-						string sLogmsg = string.Format(XmonShared.GetResourceDbgString(2041, "{0},{1},{2},{3},{4}"),
+						string sLogmsg = string.Format(XmonShared.GetResourceDbgString(Constants.IDS_AGENT_PERFORMANCE_REPORT, "{0},{1},{2},{3},{4}"),
 												dTimeMS1,
 												dTimeMS2,
-												this.m_arrScanNParams[0],
+												this.m_arrScanNParams[(int)SMTPNParam.ESEADET_SNP_STREAM_SIZE],
 												Thread.CurrentThread.ManagedThreadId,
 												XmonShared.RemoveHtmlChars(this.m_arrScanParams[(int)XmonShared.XMON_CUSTOM_DATA_SUPPLIERS.PID_CUSTOM_SUPP__MESSAGE_ID]));
 						cMailScannerServices.LogText(sLogmsg);
@@ -2338,7 +2331,7 @@ namespace XmonAgent
 							uint[] arrnInput = new uint[3];
 
 							arrnInput[0] = ((uint)(XmonShared.XmonStatisticData.XMON_STATISTICS_TIME_SPENT_IN_CALLBACK));
-							arrnInput[1] = ((uint)(3));
+							arrnInput[1] = (uint)IStatisticsHandler.SCANNER_STATISTICS_TYPE.SCAN_TYPE_TRANSPORT_AGENT;
 							arrnInput[2] = nTimeMS1;
 
 							fixed (uint* arrnInputp = arrnInput)
@@ -2439,7 +2432,7 @@ namespace XmonAgent
 				}
 				if (!bBypass && this.m_cConfiguration != null && this.m_cConfiguration.ASBypassLocalHealthMessages)
 				{
-					if (EXCHANGE_VERSION.EXCHANGE_2013 == this.m_cAgentFactory.ExchangeVersion || (int)EXCHANGE_VERSION.EXCHANGE_2016 == (int)this.m_cAgentFactory.ExchangeVersion)
+					if (EXCHANGE_VERSION.EXCHANGE_2013 == this.m_cAgentFactory.ExchangeVersion || EXCHANGE_VERSION.EXCHANGE_2016 == this.m_cAgentFactory.ExchangeVersion)
 					{
 						// Health traffic is recognized only when there is no external IP or it is
 						// loopback, and this also bypasses the safe lists.
