@@ -26,7 +26,7 @@ using System.Net.Mail;
 namespace XmonAgent
 {
 	/// <summary>
-	/// SMTP Routing agent handler class.
+	/// SMTP receive agent handler class.
 	/// </summary>
 #pragma warning disable IDE1006
 	internal sealed class XmonSmtpReceiveAgent : SmtpReceiveAgent, IMailScannerReply2
